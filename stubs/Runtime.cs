@@ -1,0 +1,154 @@
+// Stand-in for the MSVC runtime, the STL, ATL and oleaut32, and for the 32-bit address space: one arena below 2 GB.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace c
+{
+	internal struct _variant_t { }
+	internal struct _GUID { }
+}
+
+namespace std
+{
+	internal struct fc { }
+	internal struct eb { }
+	internal struct _Container_base0 { }
+	internal struct error_code { }
+	internal struct error_condition { }
+	internal struct error_category { }
+}
+
+namespace ATL
+{
+	internal struct z { }
+	internal struct bb { }
+	internal struct CComBSTR { }
+	internal struct CRegKey { }
+}
+
+internal static unsafe class Arena
+{
+	const int Size = 256 << 20;
+	[DllImport("libc")] static extern IntPtr mmap(IntPtr addr, nuint length, int prot, int flags, int fd, nint offset);
+	static readonly byte* Base = Map();
+	static int top;
+	static readonly Dictionary<int, Stack<int>> freed = new();
+
+	static byte* Map()
+	{
+		byte* p = (byte*)mmap(0x10000000, Size, 3, 0x22, -1, 0); // read/write, private anonymous
+		if ((long)p <= 0 || (long)p + Size > int.MaxValue) throw new OutOfMemoryException("no memory below 2 GB");
+		return p;
+	}
+
+	// malloc: zeroed, size before it
+	internal static void* Alloc(long n)
+	{
+		int size = (int)((n + 15) & ~7), at;
+		lock (freed)
+		{
+			at = freed.TryGetValue(size, out var s) && s.Count > 0 ? s.Pop() : (top += size) - size;
+			if (top > Size) throw new OutOfMemoryException();
+		}
+		*(int*)(Base + at) = size;
+		new Span<byte>(Base + at + 8, size - 8).Clear();
+		return Base + at + 8;
+	}
+
+	internal static void Free(void* p)
+	{
+		if (p == null) return;
+		int at = (int)((byte*)p - Base - 8), size = *(int*)(Base + at);
+		lock (freed)
+		{
+			if (!freed.TryGetValue(size, out var s)) freed[size] = s = new Stack<int>();
+			s.Push(at);
+		}
+	}
+
+	internal static char* Str(string s)
+	{
+		char* p = (char*)Alloc(s.Length * 2 + 2);
+		s.AsSpan().CopyTo(new Span<char>(p, s.Length));
+		return p;
+	}
+
+	internal static T* New<T>() where T : unmanaged => (T*)Alloc(sizeof(T));
+}
+
+internal partial class Module1
+{
+	static readonly unsafe char* EmptyString = Arena.Str("");
+
+	// operator new, free, operator delete
+	internal static unsafe void* cme(uint size) => Arena.Alloc(size);
+	internal static unsafe void cmh(void* memory) => Arena.Free(memory);
+	internal static unsafe void delete(int memory) => Arena.Free((void*)memory);
+
+	// std::_Container_base0::_Orphan_all: empty in the real runtime too
+	internal static unsafe void cth(std._Container_base0* b) { }
+
+	// _atexit_m
+	internal static unsafe void _atexit_m(delegate*<void> function)
+	{
+		IntPtr f = (IntPtr)function;
+		ModuleUninitializer._ModuleUninitializer.AddHandler((s, e) => ((delegate*<void>)f)());
+	}
+
+	// AfxThrowInvalidArgException
+	internal static void AfxThrowInvalidArgException() => throw new ArgumentException("Invalid argument.");
+
+	// CSimpleStringT::operator PCXSTR
+	internal static unsafe char* cmp(ATL.bb* b) => *(int*)b != 0 ? (char*)*(int*)b : EmptyString;
+
+	// CStringT::Compare(PCXSTR), as wcscmp
+	internal static unsafe int cmx(ATL.z* b, char* psz)
+	{
+		if (psz == null) AfxThrowInvalidArgException();
+		return Math.Sign(string.CompareOrdinal(new string(cmp((ATL.bb*)b)), new string(psz)));
+	}
+
+	// CStringT::operator=
+	internal static unsafe void SetString(ATL.z* b, string value)
+	{
+		Arena.Free((void*)*(int*)b);
+		*(int*)b = (int)Arena.Str(value);
+	}
+
+	// std::string::_Tidy
+	internal static unsafe void bzl(std.eb* b, bool built, uint newSize)
+	{
+		if (built && *(uint*)((IntPtr)b + 20) >= 16u)
+		{
+			sbyte* heap = (sbyte*)*(int*)b;
+			Buffer.MemoryCopy(heap, b, 16, newSize);
+			Arena.Free(heap);
+		}
+		*(uint*)((IntPtr)b + 20) = 15u;
+		*(uint*)((IntPtr)b + 16) = newSize;
+		*(sbyte*)((IntPtr)b + (int)newSize) = 0;
+	}
+
+	// std::string::assign(const char*, size_t)
+	internal static unsafe std.eb* bzk(std.eb* b, sbyte* _Ptr, uint count)
+	{
+		if (count > *(uint*)((IntPtr)b + 20))
+		{
+			bzl(b, true, 0u);
+			*(int*)b = (int)Arena.Alloc(count + 1);
+			*(uint*)((IntPtr)b + 20) = count;
+		}
+		sbyte* data = *(uint*)((IntPtr)b + 20) >= 16u ? (sbyte*)*(int*)b : (sbyte*)b;
+		Buffer.MemoryCopy(_Ptr, data, count, count);
+		data[count] = 0;
+		*(uint*)((IntPtr)b + 16) = count;
+		return b;
+	}
+
+	// SysFreeString
+	internal static unsafe void SysFreeString(int bstr)
+	{
+		if (bstr != 0) Arena.Free((void*)(bstr - 4));
+	}
+}
