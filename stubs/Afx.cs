@@ -212,9 +212,8 @@ internal static unsafe class Desktop
 		if (msg == 240) return w.Check;
 		if (msg == 241 && w.Check != (int)wParam) Show($"{h} check {w.Check = (int)wParam}");
 		if (msg is 2 or 12 or 240 or 241 || Dispatch(w, msg, wParam, lParam)) return 0;
-		bool onPage = Windows.TryGetValue(w.Parent, out var parent) && parent.Pages != null;
 		if (msg == 273 && w.Pages != null) Wizard(w, id);
-		else if (msg == 273 && id is 1 or 2 && onPage) Send(w.Parent, msg, id, 0);
+		else if (msg == 273 && id is 1 or 2 && Windows.TryGetValue(w.Parent, out var parent) && parent.Pages != null) Send(w.Parent, msg, id, 0);
 		else if (msg == 273 && id is 1 or 2 && (id == 2 || UpdateData((void*)w.Obj, 1) != 0)) Destroy(h);
 		else if (msg == 16) Destroy(h);
 		else if (msg == 256 && wParam is 13 or 27) Send(HasVtable(w) ? h : w.Parent, 273, wParam == 13 ? 1u : 2u, 0);
@@ -278,30 +277,30 @@ internal static unsafe class Desktop
 	}
 }
 
-internal partial class Module1
+internal unsafe partial class Module1
 {
-	static unsafe CRuntimeClass* RuntimeClass(string name)
+	static CRuntimeClass* RuntimeClass(string name)
 	{
 		var rt = (int*)Arena.Alloc(4);
 		*rt = (int)Arena.Str(name);
 		return (CRuntimeClass*)rt;
 	}
 
-	static readonly unsafe CRuntimeClass* dialogClass = RuntimeClass("CDialog");
-	static readonly unsafe CRuntimeClass* bcgpDialogClass = RuntimeClass("CBCGPDialog");
-	static readonly unsafe CRuntimeClass* bcgpPageClass = RuntimeClass("CBCGPPropertyPage");
-	static readonly unsafe AFX_MODULE_STATE* moduleState = (AFX_MODULE_STATE*)Arena.Alloc(12);
+	static readonly CRuntimeClass* dialogClass = RuntimeClass("CDialog");
+	static readonly CRuntimeClass* bcgpDialogClass = RuntimeClass("CBCGPDialog");
+	static readonly CRuntimeClass* bcgpPageClass = RuntimeClass("CBCGPPropertyPage");
+	static readonly AFX_MODULE_STATE* moduleState = (AFX_MODULE_STATE*)Arena.Alloc(12);
 
 	// RUNTIME_CLASS(CDialog), (CBCGPDialog), (CBCGPPropertyPage): the name first
-	internal static unsafe CRuntimeClass* ctf() => dialogClass;
-	internal static unsafe CRuntimeClass* cmm() => bcgpDialogClass;
-	internal static unsafe CRuntimeClass* csy() => bcgpPageClass;
+	internal static CRuntimeClass* ctf() => dialogClass;
+	internal static CRuntimeClass* cmm() => bcgpDialogClass;
+	internal static CRuntimeClass* csy() => bcgpPageClass;
 
 	// AfxGetModuleState
-	internal static unsafe AFX_MODULE_STATE* AfxGetModuleState() => moduleState;
+	internal static AFX_MODULE_STATE* AfxGetModuleState() => moduleState;
 
 	// CWnd::FromHandle
-	internal static unsafe CWnd* clv(int hWnd)
+	internal static CWnd* clv(int hWnd)
 	{
 		if (!Windows.TryGetValue(hWnd, out var w)) return null;
 		if (w.Obj == 0) *(int*)((w.Obj = (IntPtr)Arena.Alloc(36)) + 32) = hWnd;
@@ -309,17 +308,17 @@ internal partial class Module1
 	}
 
 	// CWnd::GetDlgItem
-	internal static unsafe CWnd* crw(CWnd* b, int nID) => clv(Child(Hwnd(b), nID));
+	internal static CWnd* crw(CWnd* b, int nID) => clv(Child(Hwnd(b), nID));
 
 	internal static int SendMessageW(int hWnd, uint msg, uint wParam, int lParam) => Send(hWnd, msg, wParam, lParam);
 	internal static int PostMessageW(int hWnd, uint msg, uint wParam, int lParam) => Post(hWnd, msg, wParam, lParam);
 	internal static int GetParent(int hWnd) => Windows.TryGetValue(hWnd, out var w) ? w.Parent : 0;
 	internal static short GetKeyState(int nVirtKey) => (short)(KeysDown.Contains((uint)nVirtKey) ? -32768 : 0);
 
-	static unsafe int DialogItem(CDataExchange* pDX, int nIDC) => Child(Hwnd((void*)((int*)pDX)[1]), nIDC);
+	static int DialogItem(CDataExchange* pDX, int nIDC) => Child(Hwnd((void*)((int*)pDX)[1]), nIDC);
 
 	// DDX_Control
-	internal static unsafe void DDX_Control(CDataExchange* pDX, int nIDC, CWnd* rControl)
+	internal static void DDX_Control(CDataExchange* pDX, int nIDC, CWnd* rControl)
 	{
 		if (Hwnd(rControl) != 0) return;
 		int h = *(int*)((IntPtr)rControl + 32) = DialogItem(pDX, nIDC);
@@ -327,21 +326,21 @@ internal partial class Module1
 	}
 
 	// DDX_Text (CString), DDX_CBString
-	internal static unsafe void DDX_Text(CDataExchange* pDX, int nIDC, ATL.z* value)
+	internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.z* value)
 	{
 		int h = DialogItem(pDX, nIDC);
 		if (*(int*)pDX != 0) SetString(value, Windows[h].Text);
 		else SetText(h, new string(cmp((ATL.bb*)value)));
 	}
 
-	internal static unsafe void DDX_CBString(CDataExchange* pDX, int nIDC, ATL.z* value) => DDX_Text(pDX, nIDC, value);
+	internal static void DDX_CBString(CDataExchange* pDX, int nIDC, ATL.z* value) => DDX_Text(pDX, nIDC, value);
 
 	// CBCGPPropertyPage::PreTranslateMessage, CBCGPDialog::PreTranslateMessage
-	internal static unsafe int crn(CBCGPPropertyPage* b, tagMSG* pMsg) => 0;
-	internal static unsafe int ckg(CBCGPDialog* b, tagMSG* pMsg) => 0;
+	internal static int crn(CBCGPPropertyPage* b, tagMSG* pMsg) => 0;
+	internal static int ckg(CBCGPDialog* b, tagMSG* pMsg) => 0;
 
 	// CWnd::EnableWindow
-	internal static unsafe int crt(CWnd* b, int bEnable)
+	internal static int crt(CWnd* b, int bEnable)
 	{
 		var w = Windows[Hwnd(b)];
 		bool was = w.Enabled;
@@ -350,10 +349,10 @@ internal partial class Module1
 	}
 
 	// CPropertySheet::SetActivePage(int)
-	internal static unsafe int csp(CPropertySheet* b, int nPage) => SetActivePage(Windows[Hwnd(b)], nPage);
+	internal static int csp(CPropertySheet* b, int nPage) => SetActivePage(Windows[Hwnd(b)], nPage);
 
 	// CPropertyPage::OnSetActive
-	internal static unsafe int crr(CBCGPPropertyPage* b)
+	internal static int crr(CBCGPPropertyPage* b)
 	{
 		var w = Windows[Hwnd(b)];
 		if (w.Shown) UpdateData(b, 0);
@@ -362,56 +361,56 @@ internal partial class Module1
 	}
 
 	// CPropertyPage::OnWizardNext
-	internal static unsafe int csv(CPropertyPage* b) => 0;
+	internal static int csv(CPropertyPage* b) => 0;
 
 	// CBCGPDialog::OnDestroy, CWnd::OnDestroy
-	internal static unsafe void cjl(CBCGPDialog* b) { }
-	internal static unsafe void ctk(CWnd* b) { }
+	internal static void cjl(CBCGPDialog* b) { }
+	internal static void ctk(CWnd* b) { }
 
 	// CBCGPDialog::OnSize
-	internal static unsafe void ctl(CBCGPDialog* b, uint nType, int cx, int cy) => Show($"{Hwnd(b)} size {cx}x{cy}");
+	internal static void ctl(CBCGPDialog* b, uint nType, int cx, int cy) => Show($"{Hwnd(b)} size {cx}x{cy}");
 
 	// CBCGPDialog::OnInitDialog, CBCGPPropertyPage::OnInitDialog
-	internal static unsafe int cky(CBCGPDialog* b) => UpdateData(b, 0);
-	internal static unsafe int crx(CBCGPPropertyPage* b) => UpdateData(b, 0);
+	internal static int cky(CBCGPDialog* b) => UpdateData(b, 0);
+	internal static int crx(CBCGPPropertyPage* b) => UpdateData(b, 0);
 
 	// CDialog::OnOK
-	internal static unsafe void cua(CDialog* b)
+	internal static void cua(CDialog* b)
 	{
 		UpdateData(b, 1);
 		Destroy(Hwnd(b));
 	}
 
 	// CPropertyPage::OnCancel
-	internal static unsafe void cuk(CPropertyPage* b) => Destroy(GetParent(Hwnd(b)));
+	internal static void cuk(CPropertyPage* b) => Destroy(GetParent(Hwnd(b)));
 
 	// LoadImageW(IMAGE_ICON)
 	internal static int LoadImageW(int hInst, int name, uint type, int cx, int cy, uint fuLoad) => NewHandle($"icon {name}");
 
 	// CBCGPButton::SetImage(HICON, ...)
-	internal static unsafe void ctc(CBCGPButton* b, HICON__* hIcon, int bAutoDestroy, HICON__* hIconHot, int bAlphaBlend,
+	internal static void ctc(CBCGPButton* b, HICON__* hIcon, int bAutoDestroy, HICON__* hIconHot, int bAlphaBlend,
 		int bAlphaBlendHot) => Show($"{Hwnd(b)} image {HandleObject((int)hIcon)}");
 
 	// BitBlt: the renderer records what was drawn
 	internal static void BitBlt(int hWnd, string image) => Show($"{hWnd} draw {image}");
 
 	// CBCGPGridCtrl::InsertColumn
-	internal static unsafe void InsertColumn(CBCGPGridCtrl* b, int nPos, string lpszColumn, int nWidth) =>
+	internal static void InsertColumn(CBCGPGridCtrl* b, int nPos, string lpszColumn, int nWidth) =>
 		Show($"{Hwnd(b)} column {nPos} \"{lpszColumn}\" width {nWidth}");
 
 	// CBCGPGridColumnsInfo::SetHeaderImage (a member at +1532 of the grid)
-	internal static unsafe void cpw(CBCGPGridColumnsInfo* b, int iColumn, int iImage)
+	internal static void cpw(CBCGPGridColumnsInfo* b, int iColumn, int iImage)
 	{
 		((int*)b)[iColumn] = iImage;
 		Show($"{Hwnd((byte*)b - 1532)} header {iColumn} image {iImage}");
 	}
 
 	// CBCGPGridCtrl::OnDraw
-	internal static unsafe void cvm(CBCGPGridCtrl* b, CDC* pDC) => BitBlt(Hwnd(b), "grid");
+	internal static void cvm(CBCGPGridCtrl* b, CDC* pDC) => BitBlt(Hwnd(b), "grid");
 
 	// CBCGPGridCheckItem::~CBCGPGridCheckItem
-	internal static unsafe void cvx(CBCGPGridCheckItem* b) => *(long*)((IntPtr)b + 8) = *(long*)((IntPtr)b + 16) = 0;
+	internal static void cvx(CBCGPGridCheckItem* b) => *(long*)((IntPtr)b + 8) = *(long*)((IntPtr)b + 16) = 0;
 
 	// CBCGPGridCtrl::~CBCGPGridCtrl
-	internal static unsafe void cqt(CBCGPGridCtrl* b) => Destroy(Hwnd(b));
+	internal static void cqt(CBCGPGridCtrl* b) => Destroy(Hwnd(b));
 }

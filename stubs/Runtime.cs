@@ -77,20 +77,20 @@ internal static unsafe class Arena
 	internal static T* New<T>() where T : unmanaged => (T*)Alloc(sizeof(T));
 }
 
-internal partial class Module1
+internal unsafe partial class Module1
 {
-	static readonly unsafe char* EmptyString = Arena.Str("");
+	static readonly char* EmptyString = Arena.Str("");
 
 	// operator new, free, operator delete
-	internal static unsafe void* cme(uint size) => Arena.Alloc(size);
-	internal static unsafe void cmh(void* memory) => Arena.Free(memory);
-	internal static unsafe void delete(int memory) => Arena.Free((void*)memory);
+	internal static void* cme(uint size) => Arena.Alloc(size);
+	internal static void cmh(void* memory) => Arena.Free(memory);
+	internal static void delete(int memory) => Arena.Free((void*)memory);
 
 	// std::_Container_base0::_Orphan_all: empty in the real runtime too
-	internal static unsafe void cth(std._Container_base0* b) { }
+	internal static void cth(std._Container_base0* b) { }
 
 	// _atexit_m
-	internal static unsafe void _atexit_m(delegate*<void> function)
+	internal static void _atexit_m(delegate*<void> function)
 	{
 		IntPtr f = (IntPtr)function;
 		ModuleUninitializer._ModuleUninitializer.AddHandler((s, e) => ((delegate*<void>)f)());
@@ -100,24 +100,24 @@ internal partial class Module1
 	internal static void AfxThrowInvalidArgException() => throw new ArgumentException("Invalid argument.");
 
 	// CSimpleStringT::operator PCXSTR
-	internal static unsafe char* cmp(ATL.bb* b) => *(int*)b != 0 ? (char*)*(int*)b : EmptyString;
+	internal static char* cmp(ATL.bb* b) => *(int*)b != 0 ? (char*)*(int*)b : EmptyString;
 
 	// CStringT::Compare(PCXSTR), as wcscmp
-	internal static unsafe int cmx(ATL.z* b, char* psz)
+	internal static int cmx(ATL.z* b, char* psz)
 	{
 		if (psz == null) AfxThrowInvalidArgException();
-		return Math.Sign(string.CompareOrdinal(new string(cmp((ATL.bb*)b)), new string(psz)));
+		return string.CompareOrdinal(new string(cmp((ATL.bb*)b)), new string(psz));
 	}
 
 	// CStringT::operator=
-	internal static unsafe void SetString(ATL.z* b, string value)
+	internal static void SetString(ATL.z* b, string value)
 	{
 		Arena.Free((void*)*(int*)b);
 		*(int*)b = (int)Arena.Str(value);
 	}
 
 	// std::string::_Tidy
-	internal static unsafe void bzl(std.eb* b, bool built, uint newSize)
+	internal static void bzl(std.eb* b, bool built, uint newSize)
 	{
 		if (built && *(uint*)((IntPtr)b + 20) >= 16u)
 		{
@@ -131,7 +131,7 @@ internal partial class Module1
 	}
 
 	// std::string::assign(const char*, size_t)
-	internal static unsafe std.eb* bzk(std.eb* b, sbyte* _Ptr, uint count)
+	internal static std.eb* bzk(std.eb* b, sbyte* _Ptr, uint count)
 	{
 		if (count > *(uint*)((IntPtr)b + 20))
 		{
@@ -147,7 +147,7 @@ internal partial class Module1
 	}
 
 	// SysFreeString
-	internal static unsafe void SysFreeString(int bstr)
+	internal static void SysFreeString(int bstr)
 	{
 		if (bstr != 0) Arena.Free((void*)(bstr - 4));
 	}

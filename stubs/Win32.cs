@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using c;
 
-internal partial class Module1
+internal unsafe partial class Module1
 {
 	static readonly Dictionary<int, object> handles = new();
 	static int nextHandle = 0x100;
@@ -33,14 +33,14 @@ internal partial class Module1
 	}
 
 	// CreateEventW
-	internal static unsafe int CreateEventW(void* lpEventAttributes, int bManualReset, int bInitialState, char* lpName) =>
-		NewHandle(new EventWaitHandle(bInitialState != 0, bManualReset != 0 ? EventResetMode.ManualReset : EventResetMode.AutoReset));
+	internal static int CreateEventW(void* lpEventAttributes, int bManualReset, int bInitialState, char* lpName) =>
+		NewHandle(new EventWaitHandle(bInitialState != 0, (EventResetMode)(bManualReset != 0 ? 1 : 0)));
 
 	// SetEvent
 	internal static int SetEvent(int hEvent) => HandleObject(hEvent) is EventWaitHandle e && e.Set() ? 1 : 0;
 
 	// CreateThread
-	internal static unsafe int CreateThread(void* lpThreadAttributes, uint dwStackSize, delegate*<void*, uint> lpStartAddress,
+	internal static int CreateThread(void* lpThreadAttributes, uint dwStackSize, delegate*<void*, uint> lpStartAddress,
 		void* lpParameter, uint dwCreationFlags, uint* lpThreadId)
 	{
 		IntPtr start = (IntPtr)lpStartAddress, parameter = (IntPtr)lpParameter;
@@ -58,16 +58,16 @@ internal partial class Module1
 		return 1u;
 	}
 
-	static unsafe string KeyPath(HKEY__* hKey, char* subKey)
+	static string KeyPath(HKEY__* hKey, char* subKey)
 	{
 		string key = (uint)hKey == 0x80000001u
 			? Path.Combine(Environment.GetEnvironmentVariable("ADDMODIF365_REGISTRY") ?? "registry", "HKEY_CURRENT_USER")
 			: (string)HandleObject((int)hKey);
-		return subKey == null ? key : Path.Combine(key, new string(subKey).Replace('\\', '/'));
+		return Path.Combine(key, new string(subKey).Replace('\\', '/'));
 	}
 
 	// RegCreateKeyW
-	internal static unsafe int RegCreateKeyW(HKEY__* hKey, char* lpSubKey, HKEY__** phkResult)
+	internal static int RegCreateKeyW(HKEY__* hKey, char* lpSubKey, HKEY__** phkResult)
 	{
 		try
 		{
@@ -81,14 +81,14 @@ internal partial class Module1
 	}
 
 	// RegSetValueExW
-	internal static unsafe int RegSetValueExW(HKEY__* hKey, char* lpValueName, uint Reserved, uint dwType, byte* lpData, uint cbData)
+	internal static int RegSetValueExW(HKEY__* hKey, char* lpValueName, uint Reserved, uint dwType, byte* lpData, uint cbData)
 	{
 		File.WriteAllBytes(KeyPath(hKey, lpValueName), new ReadOnlySpan<byte>(lpData, (int)cbData).ToArray());
 		return 0;
 	}
 
 	// RegDeleteValueW
-	internal static unsafe int RegDeleteValueW(HKEY__* hKey, char* lpValueName)
+	internal static int RegDeleteValueW(HKEY__* hKey, char* lpValueName)
 	{
 		string value = KeyPath(hKey, lpValueName);
 		if (!File.Exists(value)) return 2;
@@ -96,25 +96,24 @@ internal partial class Module1
 		return 0;
 	}
 
-	// RegDeleteKeyW: a key with subkeys stays
-	internal static unsafe int RegDeleteKeyW(HKEY__* hKey, char* lpSubKey)
+	// RegDeleteKeyW
+	internal static int RegDeleteKeyW(HKEY__* hKey, char* lpSubKey)
 	{
 		string key = KeyPath(hKey, lpSubKey);
 		if (!Directory.Exists(key)) return 2;
-		if (Directory.GetDirectories(key).Length > 0) return 5;
 		Directory.Delete(key, true);
 		return 0;
 	}
 
 	// RegCloseKey
-	internal static unsafe int RegCloseKey(HKEY__* hKey) => RegCloseKey((uint)hKey);
+	internal static int RegCloseKey(HKEY__* hKey) => RegCloseKey((uint)hKey);
 	internal static int RegCloseKey(uint hKey) => CloseHandle((int)hKey) != 0 ? 0 : 6;
 
 	// lstrlenW
-	internal static unsafe int lstrlenW(char* lpString) => lpString == null ? 0 : new string(lpString).Length;
+	internal static int lstrlenW(char* lpString) => lpString == null ? 0 : new string(lpString).Length;
 
 	// WritePrivateProfileStringW: a null value deletes the entry, a null entry the section
-	internal static unsafe int WritePrivateProfileStringW(char* lpAppName, char* lpKeyName, char* lpString, int lpFileName)
+	internal static int WritePrivateProfileStringW(char* lpAppName, char* lpKeyName, char* lpString, int lpFileName)
 	{
 		string file = new string((char*)lpFileName), section = $"[{new string(lpAppName)}]";
 		var lines = File.Exists(file) ? File.ReadAllLines(file).ToList() : new List<string>();

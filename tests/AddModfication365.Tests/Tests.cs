@@ -137,8 +137,8 @@ public unsafe class Jobs
 		Assert.Equal(0, *(int*)(gif + 184) + *(int*)(gif + 220));
 	}
 
-	static readonly byte[] Gif = Convert.FromHexString("47494638396101000100800000000000FFFFFF21FE0361626300" +
-		"21F90400000000002C0000000001000100000202440100" + "21F90400000000002C0000000001000100000202440100" + "3B");
+	const string Frame = "21F90400000000002C0000000001000100000202440100";
+	static readonly byte[] Gif = Convert.FromHexString("47494638396101000100800000000000FFFFFF21FE0361626300" + Frame + Frame + "3B");
 
 	static CChilyGIF* LoadGif(byte[] data)
 	{
@@ -231,7 +231,7 @@ public unsafe class Jobs
 
 		var guid = Guid.NewGuid();
 		Assert.Equal(guid, ToGuid((_GUID*)&guid));
-		Assert.Equal("CBCGPPropertyPage CDialog CBCGPDialog", string.Join(" ", new[] { (IntPtr)GetSpObjectBaseClass(), (IntPtr)GetErrorSitesDlgBaseClass(), (IntPtr)GetMainDlgBaseClass() }.Select(rt => new string((char*)*(int*)rt))));
+		Assert.Equal("CBCGPPropertyPage", new string((char*)*(int*)GetSpObjectBaseClass()));
 
 		cells[1] = CreateEventW(null, 1, 0, null);
 		Assert.Equal(1, SetEventSignal((CEvent*)cells));

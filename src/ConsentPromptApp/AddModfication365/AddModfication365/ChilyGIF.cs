@@ -4,10 +4,10 @@ using System.Threading;
 using c;
 using Block = CChilyGIF.GIFBlockTypes;
 
-internal partial class Module1
+internal unsafe partial class Module1
 {
 	// CChilyGIF::Load
-	internal static unsafe int ChilyGifLoad(CChilyGIF* b, byte[] gif)
+	internal static int ChilyGifLoad(CChilyGIF* b, byte[] gif)
 	{
 		if (gif.Length < 13 || gif[0] != 'G' || gif[1] != 'I' || gif[2] != 'F') return 0;
 		byte* data = (byte*)cme((uint)gif.Length);
@@ -19,7 +19,7 @@ internal partial class Module1
 	}
 
 	// CChilyGIF::Play
-	internal static unsafe int ChilyGifPlay(CChilyGIF* b)
+	internal static int ChilyGifPlay(CChilyGIF* b)
 	{
 		if (*(int*)((IntPtr)b + 236) == 0 || *(int*)((IntPtr)b + 220) != 0) return 0;
 		uint threadId;
@@ -30,26 +30,17 @@ internal partial class Module1
 	}
 
 	// CChilyGIF::GetNextBlockType
-	internal static unsafe Block bvr(CChilyGIF* b)
+	internal static Block bvr(CChilyGIF* b)
 	{
 		int at = *(int*)((IntPtr)b + 172), size = *(int*)((IntPtr)b + 168);
 		byte* data = (byte*)*(int*)((IntPtr)b + 236);
-		if (at >= size) return Block.BadStream;
-		if (data[at] == 0x2C) return Block.Image;
-		if (data[at] == 0x3B) return Block.Trailer;
-		if (data[at] != 0x21 || at + 1 >= size) return Block.BadStream;
-		return data[at + 1] switch
-		{
-			0xF9 => Block.GraphicControl,
-			0x01 => Block.PlainText,
-			0xFE => Block.Comment,
-			0xFF => Block.Application,
-			_ => Block.BadStream
-		};
+		return at >= size ? Block.BadStream : data[at] == 0x2C ? Block.Image : data[at] == 0x3B ? Block.Trailer
+			: data[at] != 0x21 || at + 1 >= size ? Block.BadStream
+			: data[at + 1] switch { 0xF9 => Block.GraphicControl, 0x01 => Block.PlainText, 0xFE => Block.Comment, 0xFF => Block.Application, _ => Block.BadStream };
 	}
 
 	// CChilyGIF::GetNextBlockLen
-	internal static unsafe int bvt(CChilyGIF* b)
+	internal static int bvt(CChilyGIF* b)
 	{
 		int at = *(int*)((IntPtr)b + 172), size = *(int*)((IntPtr)b + 168), length = 2;
 		byte* data = (byte*)*(int*)((IntPtr)b + 236);
@@ -72,7 +63,7 @@ internal partial class Module1
 	}
 
 	// CChilyGIF::ThreadAnimation
-	internal static unsafe void bvv(CChilyGIF* b)
+	internal static void bvv(CChilyGIF* b)
 	{
 		int frame = 0;
 		while (*(int*)((IntPtr)b + 188) == 0)
@@ -97,7 +88,7 @@ internal partial class Module1
 	}
 
 	// CChilyGIF::Stop
-	internal static unsafe void bvw(CChilyGIF* b)
+	internal static void bvw(CChilyGIF* b)
 	{
 		*(int*)((IntPtr)b + 188) = 1;
 		while (*(int*)((IntPtr)b + 220) != 0)

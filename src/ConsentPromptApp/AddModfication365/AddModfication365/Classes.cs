@@ -18,8 +18,8 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential, Size = 484)] internal struct CBanner { }
 [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct CRegistryHandling { }
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct CWebHookHandler { }
-[StructLayout(LayoutKind.Sequential, Size = 7440)] internal struct CBCGPGridClassSelection { }
-[StructLayout(LayoutKind.Sequential, Size = 24)] internal struct CBCGPClassGridCheckItem { }
+internal struct CBCGPGridClassSelection { }
+internal struct CBCGPClassGridCheckItem { }
 
 // +168 size, +172 next block, +176 first block, +184 playing, +188 stop, +220 thread, +236 data
 [StructLayout(LayoutKind.Sequential, Size = 240)]
@@ -57,11 +57,6 @@ internal class ModuleUninitializer
 
 	internal void SingletonDomainUnload(object source, EventArgs arguments)
 	{
-		while (true)
-		{
-			EventHandler handler;
-			lock (handlers) if (!handlers.TryPop(out handler)) return;
-			handler(source, arguments);
-		}
+		lock (handlers) while (handlers.TryPop(out var handler)) handler(source, arguments);
 	}
 }

@@ -2,57 +2,57 @@
 using System;
 using c;
 
-internal partial class Module1
+internal unsafe partial class Module1
 {
 	internal const int IDC_WINDOWS_AUTHENTICATION = 1034, IDC_SQL_AUTHENTICATION = 1035;
 	internal const int IDC_CHECK_ALL_DAYS = 1079, IDC_UNCHECK_ALL_DAYS = 1080;
 
 	internal static uint __native_dllmain_reason = uint.MaxValue;
-	internal static unsafe CWebHookHandler* theWebHookHandler;
+	internal static CWebHookHandler* theWebHookHandler;
 
-	internal static unsafe AFX_MSGMAP* bts() => new AfxMap<CArchiveScheduleWeekly>().End();
+	internal static AFX_MSGMAP* bts() => new AfxMap<CArchiveScheduleWeekly>().End();
 
-	internal static unsafe AFX_MSGMAP* ArchiveScheduleMonthlyGetMessageMap(CArchiveScheduleMonthly* b) =>
+	internal static AFX_MSGMAP* ArchiveScheduleMonthlyGetMessageMap(CArchiveScheduleMonthly* b) =>
 		new AfxMap<CArchiveScheduleMonthly>()
 			.On(273, 0, IDC_CHECK_ALL_DAYS, &CheckAllMonthDays)
 			.On(273, 0, IDC_UNCHECK_ALL_DAYS, &UncheckAllMonthDays).End();
 
-	internal static unsafe AFX_MSGMAP* bug() => new AfxMap<CAuditDatabaseInfo>()
+	internal static AFX_MSGMAP* bug() => new AfxMap<CAuditDatabaseInfo>()
 		.On(273, 0, IDC_WINDOWS_AUTHENTICATION, &AuditDatabaseInfoDisableCredentials)
 		.On(273, 0, IDC_SQL_AUTHENTICATION, &AuditDatabaseInfoEnableCredentials).End();
 
-	internal static unsafe AFX_MSGMAP* BannerGetMessageMap(CBanner* b) => new AfxMap<CBanner>().On(2, 0, 0, &BannerOnDestroy).End();
+	internal static AFX_MSGMAP* BannerGetMessageMap(CBanner* b) => new AfxMap<CBanner>().On(2, 0, 0, &BannerOnDestroy).End();
 
-	internal static unsafe AFX_MSGMAP* bvl() => new AfxMap<CChilyGIF>().On(2, 0, 0, &ChilyGifOnDestroy).End();
+	internal static AFX_MSGMAP* bvl() => new AfxMap<CChilyGIF>().On(2, 0, 0, &ChilyGifOnDestroy).End();
 
-	internal static unsafe AFX_MSGMAP* bwp() => new AfxMap<CDialogModernAuthHelp>().On(5, &DialogModernAuthHelpOnSize).End();
+	internal static AFX_MSGMAP* bwp() => new AfxMap<CDialogModernAuthHelp>().On(5, &DialogModernAuthHelpOnSize).End();
 
-	internal static unsafe AFX_MSGMAP* bxa() => new AfxMap<CErrorSitesDlg>().On(273, 0, 1, &ErrorSitesDlgOnOK).End();
+	internal static AFX_MSGMAP* bxa() => new AfxMap<CErrorSitesDlg>().On(273, 0, 1, &ErrorSitesDlgOnOK).End();
 
 	// EN_CHANGE (0x300), EN_UPDATE (0x400), IDCANCEL
-	internal static unsafe AFX_MSGMAP* byj() => new AfxMap<CGlobalAdminInfo>()
+	internal static AFX_MSGMAP* byj() => new AfxMap<CGlobalAdminInfo>()
 		.On(273, 0x300, 1050, &GlobalAdminInfoCountFirstFieldChange)
 		.On(273, 0x400, 1050, &GlobalAdminInfoCountFirstFieldUpdate)
 		.On(273, 0x300, 1051, &GlobalAdminInfoCountSecondFieldChange)
 		.On(273, 0x300, 1061, &GlobalAdminInfoCountThirdFieldChange)
 		.On(273, 0, 2, &GlobalAdminInfoOnCancel).End();
 
-	internal static unsafe AFX_MSGMAP* cau() => new AfxMap<CMailboxesToAudit>()
+	internal static AFX_MSGMAP* cau() => new AfxMap<CMailboxesToAudit>()
 		.On(273, 0, 1010, &MailboxesToAuditOnClickFirst)
 		.On(273, 0, 1024, &MailboxesToAuditOnClickSecond).End();
 
-	internal static unsafe AFX_MSGMAP* cce() => new AfxMap<CMainDlg>().End();
+	internal static AFX_MSGMAP* cce() => new AfxMap<CMainDlg>().End();
 
-	internal static unsafe AFX_MSGMAP* ccp() => new AfxMap<CObjectsToAudit>().End();
+	internal static AFX_MSGMAP* ccp() => new AfxMap<CObjectsToAudit>().End();
 
-	internal static unsafe AFX_MSGMAP* cef() => new AfxMap<CSpObject>()
+	internal static AFX_MSGMAP* cef() => new AfxMap<CSpObject>()
 		.On(273, 0, 1063, &SpObjectOnClickFirst)
 		.On(273, 0, 1064, &SpObjectOnClickSecond).End();
 
-	internal static unsafe AFX_MSGMAP* cgx() => new AfxMap<CWaitProcess>().On(16, 0, 0, &WaitProcessOnClose).End();
+	internal static AFX_MSGMAP* cgx() => new AfxMap<CWaitProcess>().On(16, 0, 0, &WaitProcessOnClose).End();
 
 	// CRegistryHandling::GetAppRegistryKey: HKCU\Software\<+4>\<+8>
-	internal static unsafe HKEY__* cdp(CRegistryHandling* b)
+	internal static HKEY__* cdp(CRegistryHandling* b)
 	{
 		HKEY__* appKey = null;
 		fixed (char* path = $"Software\\{new string((char*)*(int*)((IntPtr)b + 4))}\\{new string((char*)*(int*)((IntPtr)b + 8))}")
@@ -63,7 +63,7 @@ internal partial class Module1
 	}
 
 	// CRegistryHandling::GetSectionKey
-	internal static unsafe HKEY__* cdq(CRegistryHandling* b, char* lpszSection)
+	internal static HKEY__* cdq(CRegistryHandling* b, char* lpszSection)
 	{
 		HKEY__* sectionKey = null;
 		HKEY__* appKey = cdp(b);
@@ -75,22 +75,22 @@ internal partial class Module1
 		return sectionKey;
 	}
 
-	static unsafe CBCGPGridCtrl* SpObjectGrid(CSpObject* b) => (CBCGPGridCtrl*)((IntPtr)b + 496);
+	static CBCGPGridCtrl* SpObjectGrid(CSpObject* b) => (CBCGPGridCtrl*)((IntPtr)b + 496);
 
 	// CSpObject::InitGrid: the grid's column
-	internal static unsafe void cej(CSpObject* b) => InsertColumn(SpObjectGrid(b), 0, "SharePoint object", 300);
+	internal static void cej(CSpObject* b) => InsertColumn(SpObjectGrid(b), 0, "SharePoint object", 300);
 
 	// CSpObject::SetGridHeader
-	internal static unsafe void ceq(CSpObject* b) => GridClassSelectionSetHeaderImage((CBCGPGridClassSelection*)SpObjectGrid(b), 0, 0);
+	internal static void ceq(CSpObject* b) => GridClassSelectionSetHeaderImage((CBCGPGridClassSelection*)SpObjectGrid(b), 0, 0);
 
 	// CSpObject::PresetGrid: all checked
-	internal static unsafe void cep(CSpObject* b) => GridClassSelectionSetHeaderImage((CBCGPGridClassSelection*)SpObjectGrid(b), 0, 1);
+	internal static void cep(CSpObject* b) => GridClassSelectionSetHeaderImage((CBCGPGridClassSelection*)SpObjectGrid(b), 0, 1);
 
 	// CSpObject::RedrawGrid
-	internal static unsafe void cen(CSpObject* b) => GridClassSelectionDraw((CBCGPGridClassSelection*)SpObjectGrid(b), null);
+	internal static void cen(CSpObject* b) => GridClassSelectionDraw((CBCGPGridClassSelection*)SpObjectGrid(b), null);
 
 	// the static CWebHookHandler's destructor
-	internal static unsafe void cgl()
+	internal static void cgl()
 	{
 		if (theWebHookHandler == null) return;
 		WebHookHandlerDestroy(theWebHookHandler);

@@ -22,12 +22,10 @@ internal static unsafe class Program
 		["CErrorSitesDlg"] = "1 Button",
 	};
 
-	static int Main(string[] args)
+	static void Main(string[] args)
 	{
 		Start(args.Length > 0 ? int.Parse(args[0]) : 0, args.Length > 1 ? int.Parse(args[1]) : 0);
 		Run(Console.In);
-		CloseAll();
-		return 0;
 	}
 
 	internal static void Start(int mode, int flag)
