@@ -76,7 +76,7 @@ internal static unsafe class Desktop
 	internal static readonly Dictionary<int, Wnd> Windows = new();
 	internal static readonly List<string> Screen = new();
 	internal static readonly HashSet<uint> KeysDown = new();
-	internal static Dictionary<string, string> Templates = new();
+	internal static Dictionary<string, string> Templates;
 	static readonly Dictionary<IntPtr, string> classes = new();
 	static readonly Queue<(int h, uint msg, uint wParam, int lParam)> posted = new();
 	static int next = 1;
@@ -310,6 +310,7 @@ internal unsafe partial class Module1
 	// CWnd::GetDlgItem
 	internal static CWnd* crw(CWnd* b, int nID) => clv(Child(Hwnd(b), nID));
 
+	// SendMessageW, PostMessageW, GetParent, GetKeyState
 	internal static int SendMessageW(int hWnd, uint msg, uint wParam, int lParam) => Send(hWnd, msg, wParam, lParam);
 	internal static int PostMessageW(int hWnd, uint msg, uint wParam, int lParam) => Post(hWnd, msg, wParam, lParam);
 	internal static int GetParent(int hWnd) => Windows.TryGetValue(hWnd, out var w) ? w.Parent : 0;
