@@ -183,7 +183,9 @@ internal static unsafe class Desktop
 		if (id == 0x3023) SetActivePage(sheet, before - 1);
 		if (id == 0x3024 && ((delegate*<void*, int>)Slot(page, 5))(page) != -1 && sheet.Active == before)
 			SetActivePage(sheet, before + 1);
-		if (id == 0x3025 && UpdateData(page, 1) != 0) Destroy(sheet.Handle);
+		if (id != 0x3025) return;
+		UpdateData(page, 1);
+		Destroy(sheet.Handle);
 	}
 
 	// CWnd::OnWndMsg
@@ -239,11 +241,6 @@ internal static unsafe class Desktop
 		Windows.Remove(h);
 		if (w.Obj != 0) *(int*)(w.Obj + 32) = 0;
 		if (shown) Show($"{h} closed");
-	}
-
-	internal static void CloseAll()
-	{
-		foreach (var w in Windows.Values.Where(w => w.Parent == 0).ToList()) Destroy(w.Handle);
 	}
 
 	// CWinApp::Run: input lines are posted messages

@@ -15,7 +15,7 @@ public unsafe class Jobs
 
 	static void Start(int mode = 0, int flag = 0)
 	{
-		CloseAll();
+		foreach (var w in Windows.Values.Where(w => w.Parent == 0).ToList()) Destroy(w.Handle);
 		Program.Start(mode, flag);
 		sheet = H("CAddModif365Sheet");
 	}
