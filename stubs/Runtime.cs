@@ -1,6 +1,6 @@
 // Stand-in for the MSVC runtime, the STL, ATL and oleaut32, and for the 32-bit address space: one arena below 2 GB.
 using System;
-using System.Collections.Generic;
+using System.Threading;
 using System.Runtime.InteropServices;
 
 namespace c
@@ -33,7 +33,6 @@ internal static unsafe class Arena
 	[DllImport("libc")] static extern IntPtr mmap(IntPtr addr, nuint length, int prot, int flags, int fd, nint offset);
 	static readonly byte* Base = Map();
 	static int top;
-	static readonly Dictionary<int, Stack<int>> freed = new();
 
 	static byte* Map()
 	{
@@ -42,30 +41,15 @@ internal static unsafe class Arena
 		return p;
 	}
 
-	// malloc: zeroed, size before it
+	// malloc: zeroed, as the arena never reuses what is freed
 	internal static void* Alloc(long n)
 	{
-		int size = (int)((n + 15) & ~7), at;
-		lock (freed)
-		{
-			at = freed.TryGetValue(size, out var s) && s.Count > 0 ? s.Pop() : (top += size) - size;
-			if (top > Size) throw new OutOfMemoryException();
-		}
-		*(int*)(Base + at) = size;
-		new Span<byte>(Base + at + 8, size - 8).Clear();
-		return Base + at + 8;
+		int size = (int)((n + 7) & ~7), end = Interlocked.Add(ref top, size);
+		if (end > Size) throw new OutOfMemoryException();
+		return Base + end - size;
 	}
 
-	internal static void Free(void* p)
-	{
-		if (p == null) return;
-		int at = (int)((byte*)p - Base - 8), size = *(int*)(Base + at);
-		lock (freed)
-		{
-			if (!freed.TryGetValue(size, out var s)) freed[size] = s = new Stack<int>();
-			s.Push(at);
-		}
-	}
+	internal static void Free(void* p) { }
 
 	internal static char* Str(string s)
 	{
@@ -81,7 +65,7 @@ internal unsafe partial class Module1
 {
 	static readonly char* EmptyString = Arena.Str("");
 
-	// operator new, free, operator delete
+	// operator new[], operator delete[], operator delete
 	internal static void* cme(uint size) => Arena.Alloc(size);
 	internal static void cmh(void* memory) => Arena.Free(memory);
 	internal static void delete(int memory) => Arena.Free((void*)memory);
