@@ -99,10 +99,10 @@ internal static unsafe class Desktop
 		var v = (IntPtr*)Arena.Alloc(6 * sizeof(IntPtr));
 		v[0] = map != null ? P(map) : P((delegate*<void*, AFX_MSGMAP*>)&BaseMessageMap);
 		v[1] = ddx != null ? P(ddx) : P((delegate*<void*, CDataExchange*, void>)&BaseDoDataExchange);
-		v[2] = init != null ? P(init) : P((delegate*<CBCGPPropertyPage*, int>)&crx);
-		v[3] = pre != null ? P(pre) : P((delegate*<CBCGPPropertyPage*, tagMSG*, int>)&crn);
-		v[4] = setActive != null ? P(setActive) : P((delegate*<CBCGPPropertyPage*, int>)&crr);
-		v[5] = next != null ? P(next) : P((delegate*<CPropertyPage*, int>)&csv);
+		v[2] = init != null ? P(init) : P((delegate*<CBCGPPropertyPage*, int>)&OnInitDialog);
+		v[3] = pre != null ? P(pre) : P((delegate*<CBCGPPropertyPage*, tagMSG*, int>)&PreTranslateMessage);
+		v[4] = setActive != null ? P(setActive) : P((delegate*<CBCGPPropertyPage*, int>)&OnSetActive);
+		v[5] = next != null ? P(next) : P((delegate*<CPropertyPage*, int>)&OnWizardNext);
 		T* p = Arena.New<T>();
 		*(int*)p = (int)v;
 		classes[(IntPtr)p] = typeof(T).Name;
@@ -289,15 +289,15 @@ internal unsafe partial class Module1
 	static readonly AFX_MODULE_STATE* moduleState = (AFX_MODULE_STATE*)Arena.Alloc(12);
 
 	// RUNTIME_CLASS(CDialog), (CBCGPDialog), (CBCGPPropertyPage): the name first
-	internal static CRuntimeClass* ctf() => dialogClass;
-	internal static CRuntimeClass* cmm() => bcgpDialogClass;
-	internal static CRuntimeClass* csy() => bcgpPageClass;
+	internal static CRuntimeClass* DialogClass() => dialogClass;
+	internal static CRuntimeClass* BCGPDialogClass() => bcgpDialogClass;
+	internal static CRuntimeClass* BCGPPropertyPageClass() => bcgpPageClass;
 
 	// AfxGetModuleState
 	internal static AFX_MODULE_STATE* AfxGetModuleState() => moduleState;
 
 	// CWnd::FromHandle
-	internal static CWnd* clv(int hWnd)
+	internal static CWnd* FromHandle(int hWnd)
 	{
 		if (!Windows.TryGetValue(hWnd, out var w)) return null;
 		if (w.Obj == 0) *(int*)((w.Obj = (IntPtr)Arena.Alloc(36)) + 32) = hWnd;
@@ -305,7 +305,7 @@ internal unsafe partial class Module1
 	}
 
 	// CWnd::GetDlgItem
-	internal static CWnd* crw(CWnd* b, int nID) => clv(Child(Hwnd(b), nID));
+	internal static CWnd* GetDlgItem(CWnd* b, int nID) => FromHandle(Child(Hwnd(b), nID));
 
 	// SendMessageW, PostMessageW, GetParent, GetKeyState
 	internal static int SendMessageW(int hWnd, uint msg, uint wParam, int lParam) => Send(hWnd, msg, wParam, lParam);
@@ -324,21 +324,21 @@ internal unsafe partial class Module1
 	}
 
 	// DDX_Text (CString), DDX_CBString
-	internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.z* value)
+	internal static void DDX_Text(CDataExchange* pDX, int nIDC, ATL.CStringT* value)
 	{
 		int h = DialogItem(pDX, nIDC);
 		if (*(int*)pDX != 0) SetString(value, Windows[h].Text);
-		else SetText(h, new string(cmp((ATL.bb*)value)));
+		else SetText(h, new string(GetString((ATL.CSimpleStringT*)value)));
 	}
 
-	internal static void DDX_CBString(CDataExchange* pDX, int nIDC, ATL.z* value) => DDX_Text(pDX, nIDC, value);
+	internal static void DDX_CBString(CDataExchange* pDX, int nIDC, ATL.CStringT* value) => DDX_Text(pDX, nIDC, value);
 
 	// CBCGPPropertyPage::PreTranslateMessage, CBCGPDialog::PreTranslateMessage
-	internal static int crn(CBCGPPropertyPage* b, tagMSG* pMsg) => 0;
-	internal static int ckg(CBCGPDialog* b, tagMSG* pMsg) => 0;
+	internal static int PreTranslateMessage(CBCGPPropertyPage* b, tagMSG* pMsg) => 0;
+	internal static int PreTranslateMessage(CBCGPDialog* b, tagMSG* pMsg) => 0;
 
 	// CWnd::EnableWindow
-	internal static int crt(CWnd* b, int bEnable)
+	internal static int EnableWindow(CWnd* b, int bEnable)
 	{
 		var w = Windows[Hwnd(b)];
 		bool was = w.Enabled;
@@ -347,10 +347,10 @@ internal unsafe partial class Module1
 	}
 
 	// CPropertySheet::SetActivePage(int)
-	internal static int csp(CPropertySheet* b, int nPage) => SetActivePage(Windows[Hwnd(b)], nPage);
+	internal static int SetActivePage(CPropertySheet* b, int nPage) => Desktop.SetActivePage(Windows[Hwnd(b)], nPage);
 
 	// CPropertyPage::OnSetActive
-	internal static int crr(CBCGPPropertyPage* b)
+	internal static int OnSetActive(CBCGPPropertyPage* b)
 	{
 		var w = Windows[Hwnd(b)];
 		if (w.Shown) UpdateData(b, 0);
@@ -359,34 +359,34 @@ internal unsafe partial class Module1
 	}
 
 	// CPropertyPage::OnWizardNext
-	internal static int csv(CPropertyPage* b) => 0;
+	internal static int OnWizardNext(CPropertyPage* b) => 0;
 
 	// CBCGPDialog::OnDestroy, CWnd::OnDestroy
-	internal static void cjl(CBCGPDialog* b) { }
-	internal static void ctk(CWnd* b) { }
+	internal static void OnDestroy(CBCGPDialog* b) { }
+	internal static void OnDestroy(CWnd* b) { }
 
 	// CBCGPDialog::OnSize
-	internal static void ctl(CBCGPDialog* b, uint nType, int cx, int cy) => Show($"{Hwnd(b)} size {cx}x{cy}");
+	internal static void OnSize(CBCGPDialog* b, uint nType, int cx, int cy) => Show($"{Hwnd(b)} size {cx}x{cy}");
 
 	// CBCGPDialog::OnInitDialog, CBCGPPropertyPage::OnInitDialog
-	internal static int cky(CBCGPDialog* b) => UpdateData(b, 0);
-	internal static int crx(CBCGPPropertyPage* b) => UpdateData(b, 0);
+	internal static int OnInitDialog(CBCGPDialog* b) => UpdateData(b, 0);
+	internal static int OnInitDialog(CBCGPPropertyPage* b) => UpdateData(b, 0);
 
 	// CDialog::OnOK
-	internal static void cua(CDialog* b)
+	internal static void OnOK(CDialog* b)
 	{
 		UpdateData(b, 1);
 		Destroy(Hwnd(b));
 	}
 
 	// CPropertyPage::OnCancel
-	internal static void cuk(CPropertyPage* b) => Destroy(GetParent(Hwnd(b)));
+	internal static void OnCancel(CPropertyPage* b) => Destroy(GetParent(Hwnd(b)));
 
 	// LoadImageW(IMAGE_ICON)
 	internal static int LoadImageW(int hInst, int name, uint type, int cx, int cy, uint fuLoad) => NewHandle($"icon {name}");
 
 	// CBCGPButton::SetImage(HICON, ...)
-	internal static void ctc(CBCGPButton* b, HICON__* hIcon, int bAutoDestroy, HICON__* hIconHot, int bAlphaBlend,
+	internal static void SetImage(CBCGPButton* b, HICON__* hIcon, int bAutoDestroy, HICON__* hIconHot, int bAlphaBlend,
 		int bAlphaBlendHot) => Show($"{Hwnd(b)} image {HandleObject((int)hIcon)}");
 
 	// BitBlt: the renderer records what was drawn
@@ -397,18 +397,18 @@ internal unsafe partial class Module1
 		Show($"{Hwnd(b)} column {nPos} \"{lpszColumn}\" width {nWidth}");
 
 	// CBCGPGridColumnsInfo::SetHeaderImage (a member at +1532 of the grid)
-	internal static void cpw(CBCGPGridColumnsInfo* b, int iColumn, int iImage)
+	internal static void SetHeaderImage(CBCGPGridColumnsInfo* b, int iColumn, int iImage)
 	{
 		((int*)b)[iColumn] = iImage;
 		Show($"{Hwnd((byte*)b - 1532)} header {iColumn} image {iImage}");
 	}
 
 	// CBCGPGridCtrl::OnDraw
-	internal static void cvm(CBCGPGridCtrl* b, CDC* pDC) => BitBlt(Hwnd(b), "grid");
+	internal static void OnDraw(CBCGPGridCtrl* b, CDC* pDC) => BitBlt(Hwnd(b), "grid");
 
 	// CBCGPGridCheckItem::~CBCGPGridCheckItem
-	internal static void cvx(CBCGPGridCheckItem* b) => *(long*)((IntPtr)b + 8) = *(long*)((IntPtr)b + 16) = 0;
+	internal static void DestroyGridCheckItem(CBCGPGridCheckItem* b) => *(long*)((IntPtr)b + 8) = *(long*)((IntPtr)b + 16) = 0;
 
 	// CBCGPGridCtrl::~CBCGPGridCtrl
-	internal static void cqt(CBCGPGridCtrl* b) => Destroy(Hwnd(b));
+	internal static void DestroyGridCtrl(CBCGPGridCtrl* b) => Destroy(Hwnd(b));
 }

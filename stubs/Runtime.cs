@@ -11,8 +11,8 @@ namespace c
 
 namespace std
 {
-	internal struct fc { }
-	internal struct eb { }
+	internal struct vector { }
+	internal struct basic_string { }
 	internal struct _Container_base0 { }
 	internal struct error_code { }
 	internal struct error_condition { }
@@ -21,8 +21,8 @@ namespace std
 
 namespace ATL
 {
-	internal struct z { }
-	internal struct bb { }
+	internal struct CStringT { }
+	internal struct CSimpleStringT { }
 	internal struct CComBSTR { }
 	internal struct CRegKey { }
 }
@@ -66,12 +66,12 @@ internal unsafe partial class Module1
 	static readonly char* EmptyString = Arena.Str("");
 
 	// operator new[], operator delete[], operator delete
-	internal static void* cme(uint size) => Arena.Alloc(size);
-	internal static void cmh(void* memory) => Arena.Free(memory);
+	internal static void* NewArray(uint size) => Arena.Alloc(size);
+	internal static void DeleteArray(void* memory) => Arena.Free(memory);
 	internal static void delete(int memory) => Arena.Free((void*)memory);
 
 	// std::_Container_base0::_Orphan_all: empty in the real runtime too
-	internal static void cth(std._Container_base0* b) { }
+	internal static void OrphanAll(std._Container_base0* b) { }
 
 	// _atexit_m
 	internal static void _atexit_m(delegate*<void> function)
@@ -84,24 +84,24 @@ internal unsafe partial class Module1
 	internal static void AfxThrowInvalidArgException() => throw new ArgumentException("Invalid argument.");
 
 	// CSimpleStringT::operator PCXSTR
-	internal static char* cmp(ATL.bb* b) => *(int*)b != 0 ? (char*)*(int*)b : EmptyString;
+	internal static char* GetString(ATL.CSimpleStringT* b) => *(int*)b != 0 ? (char*)*(int*)b : EmptyString;
 
 	// CStringT::Compare(PCXSTR), as wcscmp
-	internal static int cmx(ATL.z* b, char* psz)
+	internal static int Compare(ATL.CStringT* b, char* psz)
 	{
 		if (psz == null) AfxThrowInvalidArgException();
-		return string.CompareOrdinal(new string(cmp((ATL.bb*)b)), new string(psz));
+		return string.CompareOrdinal(new string(GetString((ATL.CSimpleStringT*)b)), new string(psz));
 	}
 
 	// CStringT::operator=
-	internal static void SetString(ATL.z* b, string value)
+	internal static void SetString(ATL.CStringT* b, string value)
 	{
 		Arena.Free((void*)*(int*)b);
 		*(int*)b = (int)Arena.Str(value);
 	}
 
 	// std::string::_Tidy
-	internal static void bzl(std.eb* b, bool built, uint newSize)
+	internal static void TidyString(std.basic_string* b, bool built, uint newSize)
 	{
 		if (built && *(uint*)((IntPtr)b + 20) >= 16u)
 		{
@@ -115,11 +115,11 @@ internal unsafe partial class Module1
 	}
 
 	// std::string::assign(const char*, size_t)
-	internal static std.eb* bzk(std.eb* b, sbyte* _Ptr, uint count)
+	internal static std.basic_string* AssignString(std.basic_string* b, sbyte* _Ptr, uint count)
 	{
 		if (count > *(uint*)((IntPtr)b + 20))
 		{
-			bzl(b, true, 0u);
+			TidyString(b, true, 0u);
 			*(int*)b = (int)Arena.Alloc(count + 1);
 			*(uint*)((IntPtr)b + 20) = count;
 		}

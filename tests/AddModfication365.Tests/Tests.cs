@@ -25,7 +25,7 @@ public unsafe class Jobs
 	static void Feed(params string[] lines) => Run(new StringReader(string.Join("\n", lines)));
 	static void Next(int times = 1) => Feed(Enumerable.Repeat($"{sheet} 273 12324 0", times).ToArray());
 	static bool Shown(string line) { lock (Screen) return Screen.Contains(line); }
-	static string Text(int member) => new string(cmp((ATL.bb*)member));
+	static string Text(int member) => new string(GetString((ATL.CSimpleStringT*)member));
 
 	[Theory]
 	[InlineData(0, "1 3 5", 12325)]
@@ -56,7 +56,7 @@ public unsafe class Jobs
 		Next();
 		Assert.Equal(new[] { "sql01", "AuditDb", "admin@contoso.com" }, new[] { Obj(db) + 1856, Obj(db) + 1868, Obj(admin) + 500 }.Select(Text));
 		Assert.Equal(new[] { Obj(admin) + 2448, Obj(db) + 496 }, new[] { Obj(Child(admin, 1004)), Obj(Child(db, 1041)) });
-		SetString((ATL.z*)(Obj(db) + 1856), "sql02");
+		SetString((ATL.CStringT*)(Obj(db) + 1856), "sql02");
 		Feed($"{sheet} 273 12323 0", $"{sheet} 273 12323 0");
 		Assert.Equal("sql02", Windows[Child(db, 1033)].Text);
 	}
@@ -117,8 +117,8 @@ public unsafe class Jobs
 		int page = H("CSpObject"), grid = Child(page, 1062);
 		Assert.True(Obj(grid) == Obj(page) + 496 && Shown($"{grid} header 0 image 0") && Shown($"{Child(page, 1064)} image icon 135") && Shown($"{Child(page, 1063)} image icon 134"));
 		Assert.Equal(preset, Shown($"{grid} header 0 image 1") && Shown($"{grid} draw grid"));
-		Assert.Equal((IntPtr)(delegate*<CSpObject*, void>)&SpObjectOnClickFirst, cef()->lpEntries[0].pfn);
-		Assert.Equal((IntPtr)(delegate*<CMailboxesToAudit*, void>)&MailboxesToAuditOnClickSecond, cau()->lpEntries[1].pfn);
+		Assert.Equal((IntPtr)(delegate*<CSpObject*, void>)&SpObjectOnClickFirst, SpObjectMessageMap()->lpEntries[0].pfn);
+		Assert.Equal((IntPtr)(delegate*<CMailboxesToAudit*, void>)&MailboxesToAuditOnClickSecond, MailboxesToAuditMessageMap()->lpEntries[1].pfn);
 		DestroyGridClassSelection((CBCGPGridClassSelection*)Obj(grid));
 		Assert.False(Windows.ContainsKey(grid));
 	}
@@ -193,27 +193,27 @@ public unsafe class Jobs
 	public void RuntimeHelpers()
 	{
 		var cells = (int*)Arena.Alloc(64);
-		SetString((ATL.z*)cells, "a");
-		SetString((ATL.z*)(cells + 1), "a");
-		Assert.Equal(1, CompareElements((ATL.z*)cells, (ATL.z*)(cells + 1)));
-		SetString((ATL.z*)(cells + 1), "b");
-		Assert.Equal(0, CompareElements((ATL.z*)cells, (ATL.z*)(cells + 1)));
-		Assert.Throws<ArgumentException>(() => CompareElements((ATL.z*)cells, null));
+		SetString((ATL.CStringT*)cells, "a");
+		SetString((ATL.CStringT*)(cells + 1), "a");
+		Assert.Equal(1, CompareElements((ATL.CStringT*)cells, (ATL.CStringT*)(cells + 1)));
+		SetString((ATL.CStringT*)(cells + 1), "b");
+		Assert.Equal(0, CompareElements((ATL.CStringT*)cells, (ATL.CStringT*)(cells + 1)));
+		Assert.Throws<ArgumentException>(() => CompareElements((ATL.CStringT*)cells, null));
 
 		cells[3] = cells[4] = (cells[2] = (int)Arena.Alloc(16)) + 8;
-		ClearVector((std.fc*)(cells + 2));
+		ClearVector((std.vector*)(cells + 2));
 		Assert.Equal(cells[2], cells[3]);
-		DestroyVector((std.fc*)(cells + 2));
+		DestroyVector((std.vector*)(cells + 2));
 		Assert.True(cells[2] + cells[3] + cells[4] == 0);
 
 		fixed (byte* text = "a string longer than sixteen\0"u8)
 		{
-			ConstructString((std.eb*)(cells + 5), (sbyte*)text + 21);
+			ConstructString((std.basic_string*)(cells + 5), (sbyte*)text + 21);
 			Assert.Equal("sixteen", new string((sbyte*)(cells + 5)));
-			ConstructString((std.eb*)(cells + 5), (sbyte*)text);
+			ConstructString((std.basic_string*)(cells + 5), (sbyte*)text);
 			Assert.Equal("a string longer than sixteen", new string((sbyte*)cells[5]));
 		}
-		DestroyString((std.eb*)(cells + 5));
+		DestroyString((std.basic_string*)(cells + 5));
 		Assert.True(cells[9] == 0 && cells[10] == 15);
 
 		VariantFromBool((_variant_t*)(cells + 12), false);

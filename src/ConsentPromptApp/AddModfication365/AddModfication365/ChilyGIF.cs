@@ -6,11 +6,10 @@ using Block = CChilyGIF.GIFBlockTypes;
 
 internal unsafe partial class Module1
 {
-	// CChilyGIF::Load
 	internal static int ChilyGifLoad(CChilyGIF* b, byte[] gif)
 	{
 		if (gif.Length < 13 || gif[0] != 'G' || gif[1] != 'I' || gif[2] != 'F') return 0;
-		byte* data = (byte*)cme((uint)gif.Length);
+		byte* data = (byte*)NewArray((uint)gif.Length);
 		gif.CopyTo(new Span<byte>(data, gif.Length));
 		*(int*)((IntPtr)b + 236) = (int)data;
 		*(int*)((IntPtr)b + 168) = gif.Length;
@@ -18,7 +17,6 @@ internal unsafe partial class Module1
 		return 1;
 	}
 
-	// CChilyGIF::Play
 	internal static int ChilyGifPlay(CChilyGIF* b)
 	{
 		if (*(int*)((IntPtr)b + 236) == 0 || *(int*)((IntPtr)b + 220) != 0) return 0;
@@ -29,8 +27,7 @@ internal unsafe partial class Module1
 		return 1;
 	}
 
-	// CChilyGIF::GetNextBlockType
-	internal static Block bvr(CChilyGIF* b)
+	internal static Block GetNextBlockType(CChilyGIF* b)
 	{
 		int at = *(int*)((IntPtr)b + 172), size = *(int*)((IntPtr)b + 168);
 		byte* data = (byte*)*(int*)((IntPtr)b + 236);
@@ -39,12 +36,11 @@ internal unsafe partial class Module1
 			: data[at + 1] switch { 0xF9 => Block.GraphicControl, 0x01 => Block.PlainText, 0xFE => Block.Comment, 0xFF => Block.Application, _ => Block.BadStream };
 	}
 
-	// CChilyGIF::GetNextBlockLen
-	internal static int bvt(CChilyGIF* b)
+	internal static int GetNextBlockLength(CChilyGIF* b)
 	{
 		int at = *(int*)((IntPtr)b + 172), size = *(int*)((IntPtr)b + 168), length = 2;
 		byte* data = (byte*)*(int*)((IntPtr)b + 236);
-		switch (bvr(b))
+		switch (GetNextBlockType(b))
 		{
 		case Block.BadStream:
 			return 0;
@@ -62,16 +58,15 @@ internal unsafe partial class Module1
 		return at + length < size ? length + 1 : 0;
 	}
 
-	// CChilyGIF::ThreadAnimation
-	internal static void bvv(CChilyGIF* b)
+	internal static void ChilyGifAnimate(CChilyGIF* b)
 	{
 		int frame = 0;
 		while (*(int*)((IntPtr)b + 188) == 0)
 		{
-			while (bvr(b) is Block.Comment or Block.Application && SkipNextBlock(b) != 0) { }
+			while (GetNextBlockType(b) is Block.Comment or Block.Application && SkipNextBlock(b) != 0) { }
 			int at = *(int*)((IntPtr)b + 172);
 			byte* data = (byte*)*(int*)((IntPtr)b + 236);
-			int delay = bvr(b) == Block.GraphicControl && bvt(b) == 8 ? (data[at + 4] | data[at + 5] << 8) * 10 : 0;
+			int delay = GetNextBlockType(b) == Block.GraphicControl && GetNextBlockLength(b) == 8 ? (data[at + 4] | data[at + 5] << 8) * 10 : 0;
 			if (SkipNextGraphicBlock(b) == 0)
 			{
 				if (frame == 0) return;
@@ -87,8 +82,7 @@ internal unsafe partial class Module1
 		}
 	}
 
-	// CChilyGIF::Stop
-	internal static void bvw(CChilyGIF* b)
+	internal static void ChilyGifStop(CChilyGIF* b)
 	{
 		*(int*)((IntPtr)b + 188) = 1;
 		while (*(int*)((IntPtr)b + 220) != 0)

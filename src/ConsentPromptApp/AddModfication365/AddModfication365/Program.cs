@@ -56,7 +56,7 @@ internal static unsafe class Program
 		AddPage(sheetWnd, New<CMailboxesToAudit>(&MailboxesToAuditGetMessageMap, &MailboxesToAuditDoDataExchange,
 			pre: &MailboxesToAuditPreTranslateMessage, next: &MailboxesToAuditOnWizardNext));
 		AddPage(sheetWnd, New<CBCGPPropertyPage>());
-		csp((CPropertySheet*)sheet, 0);
+		SetActivePage((CPropertySheet*)sheet, 0);
 
 		Open(New<CWaitProcess>(&WaitProcessGetMessageMap, &WaitProcessDoDataExchange, pre: &WaitProcessPreTranslateMessage), 0);
 		Open(New<CErrorSitesDlg>(&ErrorSitesDlgGetMessageMap, &ErrorSitesDlgDoDataExchange), 0);
