@@ -6,11 +6,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using c;
+using Native;
 using static Desktop;
 using static Module1;
 
-namespace c
+namespace Native
 {
 	internal struct CWnd { }
 	internal struct CDialog { }

@@ -3,7 +3,7 @@ using System;
 using System.Threading;
 using System.Runtime.InteropServices;
 
-namespace c
+namespace Native
 {
 	internal struct _variant_t { }
 	internal struct _GUID { }

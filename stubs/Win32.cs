@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using c;
+using Native;
 
 internal unsafe partial class Module1
 {

@@ -2,14 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using c;
+using Native;
 using Xunit;
 using static Desktop;
 using static Module1;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public unsafe class Jobs
+public unsafe class Module1Tests
 {
 	static int sheet;
 

@@ -1,7 +1,7 @@
 // CChilyGIF: a GIF89a's blocks and animation.
 using System;
 using System.Threading;
-using c;
+using Native;
 using Block = CChilyGIF.GIFBlockTypes;
 
 internal unsafe partial class Module1

@@ -1,6 +1,6 @@
 // Message maps, registry keys, CSpObject's grid and the static object.
 using System;
-using c;
+using Native;
 
 internal unsafe partial class Module1
 {

@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using c;
+using Native;
 using static Desktop;
 using static Module1;
 
