@@ -89,20 +89,18 @@ internal static unsafe class Desktop
 
 	internal static int Hwnd(void* obj) => *(int*)((byte*)obj + 32);
 
-	static IntPtr P(void* function) => (IntPtr)function;
-
 	// operator new, with the class's vtable at +0: its overrides, the base class's members for the rest
 	internal static T* New<T>(delegate*<T*, AFX_MSGMAP*> map = null, delegate*<T*, CDataExchange*, void> ddx = null,
 		delegate*<T*, int> init = null, delegate*<T*, tagMSG*, int> pre = null, delegate*<T*, int> setActive = null,
 		delegate*<T*, int> next = null) where T : unmanaged
 	{
 		var v = (IntPtr*)Arena.Alloc(6 * sizeof(IntPtr));
-		v[0] = map != null ? P(map) : P((delegate*<void*, AFX_MSGMAP*>)&BaseMessageMap);
-		v[1] = ddx != null ? P(ddx) : P((delegate*<void*, CDataExchange*, void>)&BaseDoDataExchange);
-		v[2] = init != null ? P(init) : P((delegate*<CBCGPPropertyPage*, int>)&OnInitDialog);
-		v[3] = pre != null ? P(pre) : P((delegate*<CBCGPPropertyPage*, tagMSG*, int>)&PreTranslateMessage);
-		v[4] = setActive != null ? P(setActive) : P((delegate*<CBCGPPropertyPage*, int>)&OnSetActive);
-		v[5] = next != null ? P(next) : P((delegate*<CPropertyPage*, int>)&OnWizardNext);
+		v[0] = map != null ? (IntPtr)map : (IntPtr)(delegate*<void*, AFX_MSGMAP*>)&BaseMessageMap;
+		v[1] = ddx != null ? (IntPtr)ddx : (IntPtr)(delegate*<void*, CDataExchange*, void>)&BaseDoDataExchange;
+		v[2] = init != null ? (IntPtr)init : (IntPtr)(delegate*<CBCGPPropertyPage*, int>)&OnInitDialog;
+		v[3] = pre != null ? (IntPtr)pre : (IntPtr)(delegate*<CBCGPPropertyPage*, tagMSG*, int>)&PreTranslateMessage;
+		v[4] = setActive != null ? (IntPtr)setActive : (IntPtr)(delegate*<CBCGPPropertyPage*, int>)&OnSetActive;
+		v[5] = next != null ? (IntPtr)next : (IntPtr)(delegate*<CPropertyPage*, int>)&OnWizardNext;
 		T* p = Arena.New<T>();
 		*(int*)p = (int)v;
 		classes[(IntPtr)p] = typeof(T).Name;
