@@ -168,11 +168,11 @@ public unsafe class Module1Tests
 	public void SettingsAreWrittenToTheRegistryOrAnIniFile()
 	{
 		string root = Directory.CreateTempSubdirectory().FullName, ini = Path.Combine(root, "a.ini");
-		string section = Path.Combine(root, "HKEY_CURRENT_USER/Software/Netwrix/AddModif365/AuditDatabase"), value = Path.Combine(section, "Server");
+		string section = Path.Combine(root, "HKEY_CURRENT_USER/Software/Contoso/AddModif365/AuditDatabase"), value = Path.Combine(section, "Server");
 		Environment.SetEnvironmentVariable("ADDMODIF365_REGISTRY", root);
 		var registry = (int*)RegistryHandlingConstruct((CRegistryHandling*)Arena.Alloc(12));
 		var file = (int*)RegistryHandlingConstruct((CRegistryHandling*)Arena.Alloc(12));
-		(registry[1], registry[2], file[2]) = ((int)Arena.Str("Netwrix"), (int)Arena.Str("AddModif365"), (int)Arena.Str(ini));
+		(registry[1], registry[2], file[2]) = ((int)Arena.Str("Contoso"), (int)Arena.Str("AddModif365"), (int)Arena.Str(ini));
 		char* s = Arena.Str("AuditDatabase"), e = Arena.Str("Server"), v = Arena.Str("sql01");
 		byte* data = (byte*)Arena.Str("\uAB12");
 		{
