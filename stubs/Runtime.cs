@@ -49,8 +49,6 @@ internal static unsafe class Arena
 		return Base + end - size;
 	}
 
-	internal static void Free(void* p) { }
-
 	internal static char* Str(string s)
 	{
 		char* p = (char*)Alloc(s.Length * 2 + 2);
@@ -65,10 +63,10 @@ internal unsafe partial class Module1
 {
 	static readonly char* EmptyString = Arena.Str("");
 
-	// operator new[], operator delete[], operator delete
+	// operator new[], operator delete[], operator delete: the arena keeps what is freed
 	internal static void* NewArray(uint size) => Arena.Alloc(size);
-	internal static void DeleteArray(void* memory) => Arena.Free(memory);
-	internal static void delete(int memory) => Arena.Free((void*)memory);
+	internal static void DeleteArray(void* memory) { }
+	internal static void delete(int memory) { }
 
 	// std::_Container_base0::_Orphan_all: empty in the real runtime too
 	internal static void OrphanAll(std._Container_base0* b) { }
@@ -94,20 +92,14 @@ internal unsafe partial class Module1
 	}
 
 	// CStringT::operator=
-	internal static void SetString(ATL.CStringT* b, string value)
-	{
-		Arena.Free((void*)*(int*)b);
-		*(int*)b = (int)Arena.Str(value);
-	}
+	internal static void SetString(ATL.CStringT* b, string value) => *(int*)b = (int)Arena.Str(value);
 
 	// std::string::_Tidy
 	internal static void TidyString(std.basic_string* b, bool built, uint newSize)
 	{
 		if (built && *(uint*)((IntPtr)b + 20) >= 16u)
 		{
-			sbyte* heap = (sbyte*)*(int*)b;
-			Buffer.MemoryCopy(heap, b, 16, newSize);
-			Arena.Free(heap);
+			Buffer.MemoryCopy((void*)*(int*)b, b, 16, newSize);
 		}
 		*(uint*)((IntPtr)b + 20) = 15u;
 		*(uint*)((IntPtr)b + 16) = newSize;
@@ -131,8 +123,5 @@ internal unsafe partial class Module1
 	}
 
 	// SysFreeString
-	internal static void SysFreeString(int bstr)
-	{
-		if (bstr != 0) Arena.Free((void*)(bstr - 4));
-	}
+	internal static void SysFreeString(int bstr) { }
 }

@@ -89,7 +89,6 @@ internal unsafe partial class Module1
 	{
 		if (theWebHookHandler == null) return;
 		WebHookHandlerDestroy(theWebHookHandler);
-		Arena.Free(theWebHookHandler);
 		theWebHookHandler = null;
 	}
 }
