@@ -17,10 +17,10 @@ public unsafe class Module1Tests
 	{
 		foreach (var w in Windows.Values.Where(w => w.Parent == 0).ToList()) Destroy(w.Handle);
 		Program.Start(mode, flag);
-		sheet = H("CAddModif365Sheet");
+		sheet = Handle("CAddModif365Sheet");
 	}
 
-	static int H(string cls) => Windows.Values.Last(w => w.Class == cls).Handle;
+	static int Handle(string cls) => Windows.Values.Last(w => w.Class == cls).Handle;
 	static int Obj(int h) => (int)Windows[h].Obj;
 	static void Feed(params string[] lines) => Run(new StringReader(string.Join("\n", lines)));
 	static void Next(int times = 1) => Feed(Enumerable.Repeat($"{sheet} 273 12324 0", times).ToArray());
@@ -48,10 +48,10 @@ public unsafe class Module1Tests
 	public void PagesKeepTheirFieldsAcrossNextAndBack()
 	{
 		Start();
-		int admin = H("CGlobalAdminInfo");
+		int admin = Handle("CGlobalAdminInfo");
 		Feed($"{Child(admin, 1050)} 12 0 \"admin@contoso.com\"");
 		Next(2);
-		int db = H("CAuditDatabaseInfo");
+		int db = Handle("CAuditDatabaseInfo");
 		Feed($"{Child(db, 1033)} 12 0 \"sql01\"", $"{Child(db, 1041)} 12 0 \"AuditDb\"");
 		Next();
 		Assert.Equal(new[] { "sql01", "AuditDb", "admin@contoso.com" }, new[] { Obj(db) + 1856, Obj(db) + 1868, Obj(admin) + 500 }.Select(Text));
@@ -65,12 +65,12 @@ public unsafe class Module1Tests
 	public void EnterAndEscAreSwallowedAndAltF4Blocked()
 	{
 		Start();
-		int admin = H("CGlobalAdminInfo"), main = H("CMainDlg"), wait = H("CWaitProcess"), errors = H("CErrorSitesDlg");
+		int admin = Handle("CGlobalAdminInfo"), main = Handle("CMainDlg"), wait = Handle("CWaitProcess"), errors = Handle("CErrorSitesDlg");
 		Feed($"{admin} 256 13 0", $"{admin} 256 65 0", $"{wait} 256 27 0", $"{main} 260 115 0", $"{wait} 260 115 0", $"{errors} 260 115 0");
 		Assert.True(Shown($"{admin} message 256 13 swallowed") && Shown($"{admin} message 256 65 passed") && Shown($"{wait} message 256 27 swallowed"));
 		Assert.True(Windows.ContainsKey(main) && Windows.ContainsKey(wait) && !Windows.ContainsKey(errors));
 		Next();
-		Feed($"{H("CObjectsToAudit")} 274 61536 0", $"{main} 261 115 0", $"{main} 274 61536 0");
+		Feed($"{Handle("CObjectsToAudit")} 274 61536 0", $"{main} 261 115 0", $"{main} 274 61536 0");
 		Assert.True(Windows.ContainsKey(sheet) && !Windows.ContainsKey(main));
 	}
 
@@ -79,7 +79,7 @@ public unsafe class Module1Tests
 	{
 		Start();
 		Next(2);
-		int db = H("CAuditDatabaseInfo");
+		int db = Handle("CAuditDatabaseInfo");
 		int State() => *(byte*)(Obj(db) + 1844) + *(byte*)(Obj(db) + 1876) + (Windows[Child(db, 1036)].Enabled ? 1 : 0) + (Windows[Child(db, 1023)].Enabled ? 1 : 0);
 		Feed($"{db} 273 {IDC_WINDOWS_AUTHENTICATION} 0");
 		Assert.Equal(0, State());
@@ -91,7 +91,7 @@ public unsafe class Module1Tests
 	public void GlobalAdminInfoCountsEachFieldsChanges()
 	{
 		Start();
-		int admin = H("CGlobalAdminInfo");
+		int admin = Handle("CGlobalAdminInfo");
 		Feed($"{Child(admin, 1050)} 12 0 \"a\"", $"{Child(admin, 1050)} 12 0 \"ab\"", $"{Child(admin, 1051)} 12 0 \"b\"", $"{Child(admin, 1061)} 12 0 \"c\"");
 		Assert.Equal(new[] { 4, 1, 1 }, new[] { 2428, 2432, 2436 }.Select(at => *(int*)(Obj(admin) + at)));
 	}
@@ -100,7 +100,7 @@ public unsafe class Module1Tests
 	public void MonthlyScheduleChecksAndUnchecksAllDays()
 	{
 		Start();
-		int monthly = H("CArchiveScheduleMonthly");
+		int monthly = Handle("CArchiveScheduleMonthly");
 		Feed($"{monthly} 273 {IDC_CHECK_ALL_DAYS} 0");
 		Assert.Equal(31, Enumerable.Range(1048, 31).Sum(id => Windows[Child(monthly, id)].Check));
 		Feed($"{monthly} 273 {IDC_UNCHECK_ALL_DAYS} 0");
@@ -114,7 +114,7 @@ public unsafe class Module1Tests
 	{
 		Start(1, flag);
 		Next(2);
-		int page = H("CSpObject"), grid = Child(page, 1062);
+		int page = Handle("CSpObject"), grid = Child(page, 1062);
 		Assert.True(Obj(grid) == Obj(page) + 496 && Shown($"{grid} header 0 image 0") && Shown($"{Child(page, 1064)} image icon 135") && Shown($"{Child(page, 1063)} image icon 134"));
 		Assert.Equal(preset, Shown($"{grid} header 0 image 1") && Shown($"{grid} draw grid"));
 		Assert.Equal((IntPtr)(delegate*<CSpObject*, void>)&SpObjectOnClickFirst, SpObjectMessageMap()->lpEntries[0].pfn);
@@ -127,10 +127,10 @@ public unsafe class Module1Tests
 	public void BannerPlaysUntilDestroyed()
 	{
 		Start();
-		int gif = Obj(H("CChilyGIF"));
-		for (int i = 0; i < 300 && !Shown($"{H("CChilyGIF")} draw frame 1 at 61"); i++) Thread.Sleep(10);
-		Assert.True(Shown($"{H("CChilyGIF")} draw frame 1 at 61") && *(int*)(gif + 184) == 1);
-		Feed($"{H("CBanner")} 2 0 0");
+		int gif = Obj(Handle("CChilyGIF"));
+		for (int i = 0; i < 300 && !Shown($"{Handle("CChilyGIF")} draw frame 1 at 61"); i++) Thread.Sleep(10);
+		Assert.True(Shown($"{Handle("CChilyGIF")} draw frame 1 at 61") && *(int*)(gif + 184) == 1);
+		Feed($"{Handle("CBanner")} 2 0 0");
 		Assert.Equal(0, *(int*)(gif + 184) + *(int*)(gif + 220));
 	}
 
@@ -158,7 +158,7 @@ public unsafe class Module1Tests
 	public void DialogsCloseIgnoreCloseAndResize()
 	{
 		Start();
-		int errors = H("CErrorSitesDlg"), wait = H("CWaitProcess"), help = H("CDialogModernAuthHelp");
+		int errors = Handle("CErrorSitesDlg"), wait = Handle("CWaitProcess"), help = Handle("CDialogModernAuthHelp");
 		Assert.Equal(1, WndPostMessage((CWnd*)Obj(wait), 16, 0, 0));
 		Feed($"{errors} 273 1 0", $"{help} 5 0 0x00C8012C");
 		Assert.True(!Windows.ContainsKey(errors) && Windows.ContainsKey(wait) && Shown($"{help} size 300x200"));
